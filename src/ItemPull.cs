@@ -85,7 +85,7 @@ public sealed class ItemPullPlugin : BaseUnityPlugin {
     StopAllCoroutines();
     Panel?.Dispose();
     Locator?.Clear();
-    harmony?.UnpatchSelf();
+    harmony?.UnpatchAll(PluginId);
   }
 
   internal void Error(Exception exception) => Logger.LogError(exception);
