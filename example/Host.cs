@@ -187,7 +187,7 @@ public sealed class Host
             foreach (var part in Gui.m_inventoryRoot.GetComponentsInChildren<Behaviour>().Where(b => !b.GetComponentInParent<InventoryGrid>()))
             {
                 var label = part.GetComponentInChildren<TMP_Text>()?.text;
-                if (part is Button button) System.Console.WriteLine($"  button {button.name}{(button.interactable ? "" : " (off)")}{(label != button.name ? ": " + label : "")}");
+                if (part is Button button) System.Console.WriteLine($"  button {button.name}{(button.interactable ? "" : " (off)")}{(label is null || label == button.name ? "" : ": " + label)}");
                 else if (part is TMP_InputField field) System.Console.WriteLine($"  field {field.name}: {field.text}");
                 else if (part is TMP_Text text && text.text != "" && !text.transform.parent.GetComponent<Selectable>()) System.Console.WriteLine($"  text: {text.text}");
             }
