@@ -79,6 +79,12 @@ public sealed class Host
 
     public void Execute(string line)
     {
+        if (Do(line)) Frames(30);
+    }
+
+    // Carries out one line; true when frames should follow.
+    public bool Do(string line)
+    {
         var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var rest = string.Join(" ", words.Skip(2));
         switch (words.FirstOrDefault())
@@ -129,14 +135,14 @@ public sealed class Host
                 break;
             case "wait":
                 Frames((int)(float.Parse(words[1]) / Frame));
-                return;
+                return false;
             case "show":
                 Show();
-                return;
+                return false;
             default:
                 throw new ArgumentException("commands: chest X Z [ITEM COUNT]..., give ITEM COUNT, inventory [N], hover COL ROW, press KEY [MODIFIER]..., click NAME, type NAME TEXT, craft RECIPE [COL ROW], build PIECE, wait SECONDS, show");
         }
-        Frames(30);
+        return true;
     }
 
     private void Fill(Inventory inventory, IEnumerable<string> pairs)

@@ -129,7 +129,8 @@ namespace UnityEngine
         }
     }
 
-    // The stand-in's frame loop: what Unity's player loop does each frame, in that order.
+    // The stand-in's frame loop: what Unity's player loop does each frame, in that order. A coroutine started
+    // during a frame goes on in the next one.
     public static class Engine
     {
         internal static readonly List<Coroutine> Coroutines = new();
@@ -141,8 +142,9 @@ namespace UnityEngine
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             Time.realtimeSinceStartup += deltaTime;
+            var waiting = Coroutines.ToArray();
             foreach (var behaviour in Live()) Call(behaviour, "Update");
-            foreach (var coroutine in Coroutines.ToArray())
+            foreach (var coroutine in waiting)
                 if (!coroutine.Owner || !coroutine.Step()) Coroutines.Remove(coroutine);
             GUI.Drawn.Clear();
             foreach (var behaviour in Live()) Call(behaviour, "OnGUI");

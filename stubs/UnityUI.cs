@@ -51,7 +51,7 @@ namespace UnityEngine.UI
     public class InputField : Selectable
     {
         public string text = "";
-        public bool isFocused => EventSystems.EventSystem.current && EventSystems.EventSystem.current.currentSelectedGameObject == gameObject;
+        public bool isFocused => gameObject.activeInHierarchy && EventSystems.EventSystem.current && EventSystems.EventSystem.current.currentSelectedGameObject == gameObject;
     }
 }
 

@@ -338,7 +338,7 @@ public class Player : MonoBehaviour
             extraAmount = requirement.m_extraAmountOnlyOneIngredient;
             for (var quality = 0; quality <= shared.m_maxQuality; quality++)
                 if (inventory.CountItems(shared.m_name, quality) >= amount)
-                    return inventory.GetAllItems().First(i => i.m_shared.m_name == shared.m_name && i.m_quality == quality);
+                    return inventory.GetAllItems().FirstOrDefault(i => i.m_shared.m_name == shared.m_name && i.m_quality == quality);
         }
         amount = extraAmount = 0;
         return null;
