@@ -87,8 +87,8 @@ namespace UnityEngine
         internal void Destroyed()
         {
             if (destroyed) return;
-            destroyed = true;
             if (this is MonoBehaviour) Engine.Call(this, "OnDestroy");
+            destroyed = true;
         }
     }
 

@@ -31,10 +31,12 @@ public class GroupTests : World
     [Fact]
     public void Rank_ExactOnlyWhenGroupingIsOff_OrForTheShortcutWithoutApplyToMiddleClick()
     {
-        Run("chest 5 0 Stone 10", "chest 6 0");
+        Run("chest 5 0 Stone 10", "chest 6 0", "chest 7 0 AxeFlint 1");
         var groups = Plugin.Groups;
         var flint = Host.Item("Flint", 1);
-        Assert.Equal((1, -1), (groups.Rank(Host.Chests[0], flint, false), groups.Rank(Host.Chests[1], flint, true)));
+        var betterAxe = Host.Item("AxeFlint", 1);
+        betterAxe.m_quality = 2;
+        Assert.Equal((1, -1, 1), (groups.Rank(Host.Chests[0], flint, false), groups.Rank(Host.Chests[1], flint, true), groups.Rank(Host.Chests[2], betterAxe, false)));
         groups.ApplyToMiddleClick.Value = false;
         Assert.Equal((-1, 1), (groups.Rank(Host.Chests[0], flint, false), groups.Rank(Host.Chests[0], flint, true)));
         groups.Enabled.Value = false;
