@@ -20,8 +20,9 @@ public static class ConfigLayout {
     var changed = false;
     for (var i = 0; i < lines.Length; i++) {
       var header = Regex.Match(lines[i], @"^\s*\[(.+)\]\s*$");
-      if (!header.Success || section(header.Groups[1].Value) == header.Groups[1].Value) continue;
-      lines[i] = "[" + section(header.Groups[1].Value) + "]";
+      var name = header.Success ? section(header.Groups[1].Value) : null;
+      if (name == null || name == header.Groups[1].Value) continue;
+      lines[i] = "[" + name + "]";
       changed = true;
     }
     if (!changed) return;
