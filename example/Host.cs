@@ -210,7 +210,11 @@ public sealed class Host
     public static void Main()
     {
         var host = Start();
-        if (Application.isBatchMode) return;
+        if (Application.isBatchMode)
+        {
+            System.Console.WriteLine($"Dedicated server: settings in {host.Plugin.Config.ConfigFilePath}; no player or screen.");
+            return;
+        }
         string line;
         while ((line = System.Console.ReadLine()) != null)
         {

@@ -1,7 +1,7 @@
 // Stand-in for TextMesh Pro (TMPro): texts that keep what they show, and an input field.
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Top, Left, Center, Right }
+    public enum TextAlignmentOptions { TopLeft, Left }
 
     public class TMP_FontAsset : UnityEngine.Object { }
 

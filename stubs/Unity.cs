@@ -50,7 +50,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => active = value;
@@ -160,16 +159,13 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new();
         public Transform parent { get; private set; }
         public Vector3 position;
         public Quaternion rotation = Quaternion.identity;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public Transform Find(string name) => children.FirstOrDefault(c => c.name == name);
-        public IEnumerator GetEnumerator() => children.GetEnumerator();
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {

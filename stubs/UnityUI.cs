@@ -33,7 +33,7 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, disabledColor;
+        public Color normalColor;
     }
 
     public class Selectable : Behaviour

@@ -22,7 +22,7 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo = 9, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket }
+        public enum ItemType { Material, Consumable, OneHandedWeapon, TwoHandedWeapon, TwoHandedWeaponLeft, Bow, Shield, Ammo, AmmoNonEquipable, Helmet, Chest, Legs, Hands, Shoulder, Trophy, Torch, Tool, Utility, Trinket, Fish }
 
         public class SharedData
         {
@@ -54,7 +54,6 @@ public class Inventory
 {
     private readonly int m_width, m_height;
     public readonly List<ItemDrop.ItemData> m_inventory = new();
-    public Action m_onChanged;
 
     public Inventory(string name, int w, int h) { m_width = w; m_height = h; }
 
@@ -63,7 +62,7 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
-    public void Changed(bool updateWeight = true, bool updateInventory = true) => m_onChanged?.Invoke();
+    public void Changed(bool updateWeight = true, bool updateInventory = true) { }
 
     public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel) =>
         m_inventory.FirstOrDefault(i => i.m_shared.m_name == name && i.m_quality == quality && i.m_worldLevel == (int)worldLevel && i.m_stack < i.m_shared.m_maxStackSize);
@@ -86,7 +85,6 @@ public class Inventory
                 m_inventory.Add(item);
                 added = true;
             }
-        Changed();
         return added;
     }
 
@@ -110,7 +108,6 @@ public class Inventory
             copy.m_gridPos = new Vector2i(x, y);
             m_inventory.Add(copy);
         }
-        Changed();
         return true;
     }
 
@@ -123,7 +120,6 @@ public class Inventory
     {
         item.m_stack -= amount;
         if (item.m_stack <= 0) m_inventory.Remove(item);
-        Changed();
         return true;
     }
 
@@ -136,7 +132,6 @@ public class Inventory
             amount -= taken;
             if (item.m_stack <= 0) m_inventory.Remove(item);
         }
-        Changed();
     }
 
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
