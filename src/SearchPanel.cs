@@ -76,8 +76,9 @@ internal sealed class SearchPanel {
       foreach (var item in chest.GetInventory().GetAllItems()) {
         var name = Localization.instance.Localize(item.m_shared.m_name);
         if (name.IndexOf(searched, StringComparison.OrdinalIgnoreCase) < 0) continue;
-        if (!found.TryGetValue((item.m_shared.m_name, item.m_quality), out var result))
-          found[(item.m_shared.m_name, item.m_quality)] = result = new SearchResult { Key = new ItemKey(item), Name = name };
+        var key = (item.m_shared.m_name, item.m_quality);
+        if (!found.TryGetValue(key, out var result))
+          found[key] = result = new SearchResult { Key = new ItemKey(item), Name = name };
         result.Count += item.m_stack;
         if (!result.Chests.Contains(chest)) result.Chests.Add(chest);
       }
