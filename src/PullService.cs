@@ -16,6 +16,7 @@ sealed class PullService
     {
         internal long Owner;
         internal bool Received, Granted;
+        internal float Deadline;
     }
     readonly Dictionary<Container, Request> requests = [];
 
@@ -145,14 +146,14 @@ sealed class PullService
                 {
                     yield break;
                 }
-                if (!plugin.Search.CanAccess(chest, player) || InUse(chest) || requests.ContainsKey(chest))
+                if (!plugin.Search.CanAccess(chest, player) || InUse(chest) || (requests.TryGetValue(chest, out var pending) && pending.Deadline > Time.realtimeSinceStartup))
                 {
                     continue;
                 }
                 var request = new Request { Owner = chest.m_nview.GetZDO().GetOwner() };
                 requests[chest] = request;
                 _ = chest.m_nview.InvokeRPC("RPC_RequestOpen", player.GetPlayerID());
-                var deadline = Time.realtimeSinceStartup + 5;
+                var deadline = request.Deadline = Time.realtimeSinceStartup + 5;
                 while (ticket == generation && !request.Received && chest && valid() && Time.realtimeSinceStartup < deadline)
                 {
                     yield return null;
@@ -206,7 +207,7 @@ sealed class PullService
                     break;
                 }
                 var alreadyOpen = deposit is not null && IsOwnOpenChest(chest);
-                if (!plugin.Search.CanAccess(chest, player) || (InUse(chest) && !alreadyOpen) || requests.ContainsKey(chest))
+                if (!plugin.Search.CanAccess(chest, player) || (InUse(chest) && !alreadyOpen) || (requests.TryGetValue(chest, out var pending) && pending.Deadline > Time.realtimeSinceStartup))
                 {
                     skipped++;
                     continue;
@@ -225,7 +226,7 @@ sealed class PullService
                     requests[chest] = request;
                     plugin.Panel.Status($"Requesting {Localization.instance.Localize(chest.m_name)}…");
                     _ = chest.m_nview.InvokeRPC("RPC_RequestOpen", player.GetPlayerID());
-                    var deadline = Time.realtimeSinceStartup + 5;
+                    var deadline = request.Deadline = Time.realtimeSinceStartup + 5;
                     while (ticket == generation && !request.Received && chest && Time.realtimeSinceStartup < deadline)
                     {
                         yield return null;

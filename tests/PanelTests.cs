@@ -28,6 +28,13 @@ public class PanelTests : World
         Assert.Contains("text: Pulled 10 / 30 Wood. 1 chest(s) unavailable.", Run("click Pull", "show"));
         Host.Chests[1].m_nview.GetZDO().Set(ZDOVars.s_inUse, 0);
         Assert.Contains("text: Pulled 10 / 30 Wood. No more matching items or space.", Run("click Pull", "show"));
+        // A chest whose owner never answers is skipped by that transfer only.
+        Run("chest 7 0 Wood 10", "type Search woo", "click Row1", "type Quantity 5");
+        Host.Do("click Pull");
+        Host.Chests[2].m_nview.StopAllCoroutines();
+        Host.Frames(160);
+        Assert.Contains("text: Pulled 0 / 5 Wood. 1 chest(s) unavailable.", Run("show"));
+        Assert.Contains("text: Pulled 5 / 5 Wood.", Run("click Pull", "show"));
     }
 
     [Fact]

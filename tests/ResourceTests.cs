@@ -53,6 +53,13 @@ public class ResourceTests : World
         Host.Gui.OnCraftCancelPressed();
         Host.Frames(30);
         Assert.Equal((0, 10), (Carried("AxeFlint"), InChest(1, "Wood")));
+        // A chest whose owner never answers is skipped by that craft only.
+        Host.Gui.OnCraftPressed();
+        for (var frame = 0; frame < 60 && !Plugin.Pull.Busy; frame++) Host.Frames(1);
+        Host.Chests[0].m_nview.StopAllCoroutines();
+        Host.Frames(160);
+        Assert.Equal(0, Carried("AxeFlint"));
+        Assert.Contains("Message: Crafted Flint axe (quality 1).", Run("craft AxeFlint"));
     }
 
     [Fact]
