@@ -9,7 +9,7 @@ namespace ItemPull;
 
 // Deposits matching items into accessible chests within a radius around the player.
 [BepInPlugin(PluginId, "ItemPull", PluginVersion)]
-[BepInDependency("org.bepinex.plugins.valheim_plus", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(ResourceCompatibility.ValheimPlusId, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInProcess("valheim.exe")]
 [BepInProcess("valheim.x86_64")]
 [BepInProcess("valheim_server.exe")]

@@ -9,13 +9,13 @@ namespace ItemPull;
 internal sealed class InventoryTheme {
   internal InventoryTheme(InventoryGui gui) {
     var images = gui.GetComponentsInChildren<Image>(true);
-    Sprite Bx(string name) => images.FirstOrDefault(i => i.sprite && i.sprite.name == name)?.sprite;
-    Panel = Bx("woodpanel_crafting_240") ?? Bx("woodpanel_playerinventory");
-    Button = Bx("button");
-    Input = Bx("InputFieldBackground");
-    Row = Bx("item_background");
-    Braid = Bx("BraidLineHorisontalMedium");
-    Separator = Bx("panel_separator");
+    Sprite SpriteNamed(string name) => images.FirstOrDefault(i => i.sprite && i.sprite.name == name)?.sprite;
+    Panel = SpriteNamed("woodpanel_crafting_240") ?? SpriteNamed("woodpanel_playerinventory");
+    Button = SpriteNamed("button");
+    Input = SpriteNamed("InputFieldBackground");
+    Row = SpriteNamed("item_background");
+    Braid = SpriteNamed("BraidLineHorisontalMedium");
+    Separator = SpriteNamed("panel_separator");
     var body = gui.m_recipeDecription ? gui.m_recipeDecription : gui.m_playerName;
     var title = gui.m_recipeName ? gui.m_recipeName : gui.m_playerName;
     BodyFont = body.font; BodyMaterial = body.fontSharedMaterial;
