@@ -93,12 +93,12 @@ public sealed class ItemPullPlugin : BaseUnityPlugin {
   internal void CompatibilityWarning() => Logger.LogWarning(
       "Valheim Plus resource configuration is unavailable. ItemPull defers chest crafting/building to Valheim Plus to prevent conflicting consumption.");
 
-  internal BepInEx.Configuration.ConfigEntry<float> Radius;
-  internal BepInEx.Configuration.ConfigEntry<float> LocateSeconds;
-  internal BepInEx.Configuration.ConfigEntry<KeyboardShortcut> DepositShortcut;
-  internal BepInEx.Configuration.ConfigEntry<KeyboardShortcut> LockShortcut;
-  internal BepInEx.Configuration.ConfigEntry<bool> CraftFromChests;
-  internal BepInEx.Configuration.ConfigEntry<bool> BuildFromChests;
+  internal ConfigEntry<float> Radius;
+  internal ConfigEntry<float> LocateSeconds;
+  internal ConfigEntry<KeyboardShortcut> DepositShortcut;
+  internal ConfigEntry<KeyboardShortcut> LockShortcut;
+  internal ConfigEntry<bool> CraftFromChests;
+  internal ConfigEntry<bool> BuildFromChests;
   internal ResourceService Resources;
   internal DepositInput Deposit;
   internal DepositGroups Groups;

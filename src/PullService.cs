@@ -123,7 +123,7 @@ sealed class PullService
         }
     }
 
-    internal bool WithAccess(IEnumerable<Container> chests, System.Func<bool> valid, System.Action<List<Container>> execute)
+    internal bool WithAccess(IEnumerable<Container> chests, Func<bool> valid, Action<List<Container>> execute)
     {
         if (Busy)
         {
@@ -134,7 +134,7 @@ sealed class PullService
         return true;
     }
 
-    IEnumerator Access(Container[] chests, int ticket, System.Func<bool> valid, System.Action<List<Container>> execute)
+    IEnumerator Access(Container[] chests, int ticket, Func<bool> valid, Action<List<Container>> execute)
     {
         var held = new List<Container>();
         var player = Player.m_localPlayer;
