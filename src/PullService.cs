@@ -146,7 +146,7 @@ sealed class PullService
                 {
                     yield break;
                 }
-                if (!plugin.Search.CanAccess(chest, player) || InUse(chest) || (requests.TryGetValue(chest, out var pending) && pending.Deadline > Time.realtimeSinceStartup))
+                if (!plugin.Search.CanAccess(chest, player) || InUse(chest) || Pending(chest))
                 {
                     continue;
                 }
@@ -207,7 +207,7 @@ sealed class PullService
                     break;
                 }
                 var alreadyOpen = deposit is not null && IsOwnOpenChest(chest);
-                if (!plugin.Search.CanAccess(chest, player) || (InUse(chest) && !alreadyOpen) || (requests.TryGetValue(chest, out var pending) && pending.Deadline > Time.realtimeSinceStartup))
+                if (!plugin.Search.CanAccess(chest, player) || (InUse(chest) && !alreadyOpen) || Pending(chest))
                 {
                     skipped++;
                     continue;
@@ -287,6 +287,12 @@ sealed class PullService
             plugin.Panel.Status(message);
             if (deposit is not null && !batch && player && player == Player.m_localPlayer && MessageHud.instance) { player.Message(MessageHud.MessageType.TopLeft, message); }
         }
+    }
+
+    // An earlier request to this chest is still waiting for its answer.
+    bool Pending(Container chest)
+    {
+        return requests.TryGetValue(chest, out var request) && request.Deadline > Time.realtimeSinceStartup;
     }
 
     static bool InUse(Container chest)
